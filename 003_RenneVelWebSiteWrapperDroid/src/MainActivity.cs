@@ -34,6 +34,9 @@ namespace RenneVel.Web.Site.Wrapper.Droid
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
+#if DEBUG
+            StartupService.UseTestingEnvironment = true;
+#endif
             // Switches from the startup theme to the app theme before base.OnCreate, so the theme
             // is set before the layout is inflated.
             SetTheme(Resource.Style.AuctionAppTheme);
@@ -52,6 +55,7 @@ namespace RenneVel.Web.Site.Wrapper.Droid
             WebViewClient = new AndroidWebViewClient( this );
             var appWebService = new AppWebService( twoLetterIsoLanguage, StartupService.UseTestingEnvironment, keyValueRepository, WebViewClient );
             PushService = new AndroidPushService( this, appWebService, keyValueRepository );
+            PushService.StartupMessageCanceled = appWebService.Start;
             PushService.LoadSettings();
             // Link handling in the web view goes through the push service, which must exist before
             // this assignment.

@@ -98,7 +98,7 @@ namespace RenneVel.Web.Site.Wrapper.Droid.Services
         /// Wraps a raw extras bundle, such as a launch intent's, into a RemoteMessage so both entry
         /// points share one path.
         /// </summary>
-        public bool ProcessRemoteNotification(Bundle bundle, bool startupNotification)
+        public bool ProcessRemoteNotification(Bundle bundle, bool startupNotification = true)
         {
             if (bundle == null)
             {
