@@ -58,23 +58,24 @@ namespace StandIn
 
         internal bool IsUiThread => _looper.IsCurrent;
 
-        internal bool Resumed { get; private set; }
-
         internal SharedPreferences Preferences { get; set; }
+
+        private bool Resumed { get; set; }
+
+        private string TokenFile => Path.Combine(DataFolder, "firebase_token");
 
         internal string FirebaseToken
         {
             get
             {
-                var file = Path.Combine(DataFolder, "firebase_token");
-                if (!File.Exists(file))
+                if (!File.Exists(TokenFile))
                 {
-                    File.WriteAllText(file, Guid.NewGuid().ToString("N"));
+                    File.WriteAllText(TokenFile, Guid.NewGuid().ToString("N"));
                 }
 
-                return File.ReadAllText(file);
+                return File.ReadAllText(TokenFile);
             }
-            private set => File.WriteAllText(Path.Combine(DataFolder, "firebase_token"), value);
+            private set => File.WriteAllText(TokenFile, value);
         }
 
         public void Launch(Bundle extras = null)

@@ -100,8 +100,7 @@ namespace RenneVelWebSiteWrapper.Tests
         public void A6_TheUnregisterLinkSendsTheTokenOnceAsExpired()
         {
             _device.Launch();
-            _device.TapLink(Links + "register?redirectUrl=%2Fmy-bids");
-            var token = Regex.Match(Screen(), "notificationToken=(\\w+)").Groups[1].Value;
+            var token = Register();
 
             _device.TapLink(Links + "unregister?redirectUrl=%2Fhome");
             Assert.Contains($"[web] loading {StartPage}&expiredToken={token}&redirectUrl=%2Fhome", Screen());
@@ -115,8 +114,7 @@ namespace RenneVelWebSiteWrapper.Tests
         public void A7_ARefreshedTokenIsSavedAndTheOldOneSentOnceAsExpired()
         {
             _device.Launch();
-            _device.TapLink(Links + "register?redirectUrl=%2Fmy-bids");
-            var oldToken = Regex.Match(Screen(), "notificationToken=(\\w+)").Groups[1].Value;
+            var oldToken = Register();
 
             _device.NewToken();
             Restart();
@@ -174,8 +172,7 @@ namespace RenneVelWebSiteWrapper.Tests
         public void A12_TheDebugPanelShowsTheTokenAndSavesOrCancelsTheBaseAddress()
         {
             _device.Launch();
-            _device.TapLink(Links + "register?redirectUrl=%2Fmy-bids");
-            var token = Regex.Match(Screen(), "notificationToken=(\\w+)").Groups[1].Value;
+            var token = Register();
 
             _device.Click("settings_button");
             AssertShownInOrder("[view] settings_area shown", $"[view] push_token_text_view: \"{token}\"", $"[view] web_base_address_edit_text: \"{Site}\"");
@@ -232,6 +229,15 @@ namespace RenneVelWebSiteWrapper.Tests
                 at = Screen().IndexOf(text, at, StringComparison.Ordinal);
                 Assert.True(at >= 0, $"Not shown in this order: {text}{Environment.NewLine}{Screen()}");
             }
+        }
+
+        /// <summary>
+        /// Taps the page's register link and gives the token that the start page was sent.
+        /// </summary>
+        private string Register()
+        {
+            _device.TapLink(Links + "register?redirectUrl=%2Fmy-bids");
+            return Regex.Match(Screen(), "notificationToken=(\\w+)").Groups[1].Value;
         }
 
         /// <summary>
