@@ -83,7 +83,9 @@ namespace RenneVel.Web.Site.Wrapper
 				return;
 			}
 
-			// Cancel the token from prior and set it to our new time for a sooner completion time.
+			// Cancel the token from prior and set it to our new time for a sooner completion time,
+			// which completes true like Complete(0).
+			_timeoutResult = true;
 			_cancellationTokenSource.CancelAfter(afterMillisecondsDelay);
 		}
 

@@ -60,10 +60,17 @@ namespace RenneVelWebSiteWrapper.Tests
         [Fact]
         public void A3_ANotificationTappedWhileRunningLoadsTheLot()
         {
+            _device.Offline = true;
             _device.Launch();
             _device.TapNotification(Extras("google.message_id=m2", "SaleID=3", "LotID=9"));
 
             Assert.Contains($"[web] loading {Site}/pwa-app-outbid?saleID=3&lotID=9&", Screen());
+
+            // Tapped while the start page was still loading: no loading dialog stays once the lot has loaded.
+            _device.Offline = false;
+            _device.Swipe();
+            _device.ShowScreen();
+            Assert.DoesNotContain("[dialog] Loading...", Screen().Substring(Screen().IndexOf("[web] page:", StringComparison.Ordinal)));
         }
 
         [Fact]

@@ -27,6 +27,10 @@ namespace RenneVelWebSiteWrapper.Tests
             Assert.False(await new TimedTaskCompletion(20, false).Task);
             Assert.True(await new TimedTaskCompletion(20).Task);
 
+            var completedSooner = new TimedTaskCompletion(60000, false);
+            completedSooner.Complete(20);
+            Assert.True(await completedSooner.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+
             // A later completion time never lengthens the wait: the timeout result comes first.
             var notLengthened = new TimedTaskCompletion(50, false);
             notLengthened.Complete(60000);

@@ -197,6 +197,12 @@ namespace RenneVel.Web.Site.Wrapper.Services
         {
             WebViewClient.ShowUrl(url, OnShowUrlFinished);
 
+            // While a loading message is shown its wait loop runs, and it now waits for this page.
+            if (_loadingMessage != null)
+            {
+                return;
+            }
+
             // The message is shown after ShowUrl, so a finish callback can come before
             // _startupCompletion exists and is then dropped.
             _loadingMessage = MessageBox.Create();
