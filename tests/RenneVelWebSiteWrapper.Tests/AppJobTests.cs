@@ -41,7 +41,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A1_LaunchLoadsTheStartPageBehindALoadingDialog()
+        public void LaunchLoadsTheStartPageBehindALoadingDialog()
         {
             _device.Launch();
 
@@ -49,7 +49,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A2_LaunchFromATappedNotificationLoadsTheLot()
+        public void LaunchFromATappedNotificationLoadsTheLot()
         {
             _device.Launch(Extras("google.message_id=m1", "SaleID=5", "LotID=7"));
 
@@ -58,7 +58,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A3_ANotificationTappedWhileRunningLoadsTheLot()
+        public void ANotificationTappedWhileRunningLoadsTheLot()
         {
             _device.Offline = true;
             _device.Launch();
@@ -74,7 +74,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A4_APushInTheBackgroundIsShownOnResumeAndOneInFrontIsLeftToThePlatform()
+        public void APushInTheBackgroundIsShownOnResumeAndOneInFrontIsLeftToThePlatform()
         {
             _device.Launch();
             _device.Home();
@@ -91,7 +91,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A5_TheRegisterLinkSavesATokenAndSendsIt()
+        public void TheRegisterLinkSavesATokenAndSendsIt()
         {
             _device.Launch();
             _device.TapLink(Links + "register?redirectUrl=%2Fmy-bids");
@@ -104,7 +104,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A6_TheUnregisterLinkSendsTheTokenOnceAsExpired()
+        public void TheUnregisterLinkSendsTheTokenOnceAsExpired()
         {
             _device.Launch();
             var token = Register();
@@ -118,7 +118,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A7_ARefreshedTokenIsSavedAndTheOldOneSentOnceAsExpired()
+        public void ARefreshedTokenIsSavedAndTheOldOneSentOnceAsExpired()
         {
             _device.Launch();
             var oldToken = Register();
@@ -134,7 +134,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A8_LinksOnTheSiteStayAndOthersOpenInAnotherApp()
+        public void LinksOnTheSiteStayAndOthersOpenInAnotherApp()
         {
             _device.Launch();
             _device.TapLink(Site + "/lots/12");
@@ -146,7 +146,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A9_PullToRefreshReloadsUntilThePageHasFinished()
+        public void PullToRefreshReloadsUntilThePageHasFinished()
         {
             _device.Launch();
             _device.Swipe();
@@ -155,7 +155,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A10_BackGoesBackInTheHistoryOrReloads()
+        public void BackGoesBackInTheHistoryOrReloads()
         {
             _device.Launch();
             _device.TapLink(Site + "/lots/12");
@@ -166,7 +166,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A11_PauseFlushesCookiesAndResumeComesBack()
+        public void PauseFlushesCookiesAndResumeComesBack()
         {
             _device.Launch();
             _device.Home();
@@ -176,7 +176,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A12_TheDebugPanelShowsTheTokenAndSavesOrCancelsTheBaseAddress()
+        public void TheDebugPanelShowsTheTokenAndSavesOrCancelsTheBaseAddress()
         {
             _device.Launch();
             var token = Register();
@@ -196,7 +196,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A13_WithoutPlayServicesTheErrorIsShownAndReportedAndTheSiteStarts()
+        public void WithoutPlayServicesTheErrorIsShownAndReportedAndTheSiteStarts()
         {
             _device.PlayServicesMissing = true;
             _device.Launch();
@@ -206,7 +206,7 @@ namespace RenneVelWebSiteWrapper.Tests
         }
 
         [Fact]
-        public void A14_ClosingAStartupMessageShowsTheSite()
+        public void ClosingAStartupMessageShowsTheSite()
         {
             _device.Launch(Extras("google.message_id=m5", "gcm.notification.body=Your bid was accepted"));
             Assert.Contains("[dialog] Your bid was accepted", Screen());
