@@ -74,9 +74,9 @@ namespace RenneVel.Web.Site.Wrapper.Models
                 return false;
             }
 
-            var tipeValue = (string) type;
+            var typeValue = (string) type;
 
-            return tipeValue == OutbidType || tipeValue == OutbidByCombinationType;
+            return typeValue == OutbidType || typeValue == OutbidByCombinationType;
         }
     }
 }

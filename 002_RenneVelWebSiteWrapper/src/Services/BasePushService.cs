@@ -173,9 +173,9 @@ namespace RenneVel.Web.Site.Wrapper.Services
 
                 DratetoClientException.LogError(errorMessage);
 
-                var loadingMessage = MessageBox.Create();
-                loadingMessage.Message = errorMessage;
-                loadingMessage.Show();
+                var messageBox = MessageBox.Create();
+                messageBox.Message = errorMessage;
+                messageBox.Show();
             }
 
             AppWebService.Start();
@@ -224,19 +224,19 @@ namespace RenneVel.Web.Site.Wrapper.Services
                 return false;
             }
 
-            var loadingMessage = MessageBox.Create();
-            loadingMessage.Message = message;
-            loadingMessage.Title = notification.GetString("Title");
+            var messageBox = MessageBox.Create();
+            messageBox.Message = message;
+            messageBox.Title = notification.GetString("Title");
 
             // This branch can never be true, because lot notifications already returned above.
             if (CanShowLot(notification))
             {
-                loadingMessage.ButtonText = "Show Lot";
-                loadingMessage.ButtonAction = () => { DoShowLot(notification); };
+                messageBox.ButtonText = "Show Lot";
+                messageBox.ButtonAction = () => { DoShowLot(notification); };
             }
 
-            loadingMessage.CancelAction = OnStartupMessageCanceled;
-            loadingMessage.Show();
+            messageBox.CancelAction = OnStartupMessageCanceled;
+            messageBox.Show();
             return true;
         }
 
