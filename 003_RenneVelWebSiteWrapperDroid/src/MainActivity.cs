@@ -89,7 +89,7 @@ namespace RenneVel.Web.Site.Wrapper.Droid
             PushService.Stop();
             // CookieManager.Flush exists only from API 21, so older devices skip persisting
             // cookies on pause.
-            if ( (int) Build.VERSION.SdkInt >= 21 )
+            if ( Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop )
             {
                 Android.Webkit.CookieManager.Instance?.Flush();
             }
