@@ -32,7 +32,7 @@ namespace InstallerCustomAction
                     try
                     {
                         //Get a number
-                        n = int.Parse(System.Text.RegularExpressions.Regex.Match(licenseKey.ToString(),@"\d+",
+                        n = int.Parse(System.Text.RegularExpressions.Regex.Match(licenseKey,@"\d+",
                         System.Text.RegularExpressions.RegexOptions.RightToLeft).Value);
                     }
                     catch (Exception ex) 
@@ -81,7 +81,7 @@ namespace InstallerCustomAction
                     try
                     {
                         //Get a number
-                        int nofUsage = int.Parse(System.Text.RegularExpressions.Regex.Match(licenseKey.ToString(),@"\d+",
+                        int nofUsage = int.Parse(System.Text.RegularExpressions.Regex.Match(licenseKey,@"\d+",
                         System.Text.RegularExpressions.RegexOptions.RightToLeft).Value);
 
                         //Write license file
