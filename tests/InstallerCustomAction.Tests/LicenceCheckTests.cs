@@ -16,7 +16,7 @@ namespace InstallerCustomAction.Tests
         {
             var targetDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(targetDir);
-            var installer = new Installer1 { Context = new InstallContext() };
+            var installer = new LicenseInstaller { Context = new InstallContext() };
             installer.Context.Parameters["licenseKey"] = licenseKey;
             installer.Context.Parameters["targetdir"] = targetDir;
 

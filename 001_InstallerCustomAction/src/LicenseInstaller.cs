@@ -10,9 +10,9 @@ using System;
 namespace InstallerCustomAction
 {
     [RunInstaller(true)]
-    public partial class Installer1 : Installer
+    public partial class LicenseInstaller : Installer
     {
-        public Installer1()
+        public LicenseInstaller()
         {
             InitializeComponent();
         }

@@ -1,6 +1,6 @@
 namespace InstallerCustomAction
 {
-    partial class Installer1
+    partial class LicenseInstaller
     {
         private System.ComponentModel.IContainer components = null;
 
